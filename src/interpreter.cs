@@ -13,7 +13,7 @@ namespace PerlRuntime {
 
         private string filename;
         private string[] args;
-        private int perl = 0;
+        internal int perl = 0;
 
 		[DllImport("kernel32", EntryPoint="OutputDebugString")]
 		public static extern void debug(string message);
