@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using PerlRuntime;
 using Xunit;
 
@@ -27,6 +28,18 @@ namespace PerlRuntime.Tests {
 			SV sv = Interp.callobj(false, "value", out e);
 			if (e != null) throw e;
 			return sv;
+		}
+
+		/// <summary>
+		/// Runs f on a thread of its own, so that no stale reference to what it made stays on the
+		/// stack that the garbage collector scans.
+		/// </summary>
+		public static T OnItsOwnThread<T>(Func<T> f) {
+			T result = default(T);
+			Thread thread = new Thread(() => result = f());
+			thread.Start();
+			thread.Join();
+			return result;
 		}
 
 		public static object Value(string code) {

@@ -12,11 +12,33 @@ if (@ARGV) {
 	exit $1 if "@ARGV" =~ /\bexit (\d+)/;
 }
 
-# The value of some Perl code, for the tests.
+# The value of some Perl code, in the caller's context.
 sub value {
-	my $value = eval $_[0];
+	my $code = "no strict 'vars'; $_[0]";
+	my @value = wantarray ? eval $code : scalar eval $code;
 	die $@ if $@;
-	return $value;
+	return wantarray ? @value : $value[0];
+}
+
+# The arguments as Perl sees them.
+sub describe {
+	return join '|', map { !defined $_ ? 'undef' : ref $_ ? ref($_) . " $_" : $_ } @_;
+}
+
+# The items of a .NET collection, through enumeration.
+sub items {
+	my $items = PerlNET::enumeration($_[0]);
+	return join ',', map { PerlNET::array_fetch($items, $_) } 0 .. PerlNET::array_fetchsize($items) - 1;
+}
+
+package Thing;
+
+sub new {
+	return bless {}, $_[0];
+}
+
+sub name {
+	return "thing $_[1]";
 }
 
 __END__
