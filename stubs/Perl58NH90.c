@@ -353,6 +353,7 @@ int create(Interp *ii, int debug, const char *filename, const char *progname, co
 	while (hosts[h].perl) h++;
 	hosts[h].perl = my_perl = perl_alloc();
 	hosts[h].ii = ii;
+	((unsigned (*)(Interp *)) ii->v->AddRef)(ii);
 	PERL_SET_CONTEXT(my_perl);
 	perl_construct(my_perl);
 	PL_exit_flags |= PERL_EXIT_DESTRUCT_END;
