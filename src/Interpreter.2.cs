@@ -13,15 +13,16 @@ namespace PerlRuntime {
 			object o = GCHandle.FromIntPtr((IntPtr) o_).Target;
 			if (o == null) return 0;
 			if (o is ValueType) {
+				if (o is Enum) o = Convert.ChangeType(o, Enum.GetUnderlyingType(o.GetType()));
                 if (o is bool) return (bool) o ? 1 : 0;
                 if (o is double || o is float) return Convert.ToDouble(o) != 0 ? 1 : 0;
-				if (o is byte || o is short || o is ushort || o is int) return Convert.ToInt32(o) != 0 ? 1 : 0;
+				if (o is sbyte || o is byte || o is short || o is ushort || o is int) return Convert.ToInt32(o) != 0 ? 1 : 0;
                 if (o is uint) return (uint) o != 0 ? 1 : 0;
                 if (o is long) return (long) o != 0 ? 1 : 0;
                 if (o is ulong) return (ulong) o != 0 ? 1 : 0;
                 if (o is decimal) return (decimal) o != 0 ? 1 : 0;
                 if (o is char) return (char) o != 0 ? 1 : 0;
-				throw new ApplicationException("boolify valuetype " + o.GetType() + " not implemented");
+				return 1;
 			}
             if (o is string) {
                 string s = (string) o;

@@ -92,6 +92,7 @@ namespace PerlRuntime.Tests {
 		[Fact]
 		public void DotNetObjectsAsPerlValues() {
 			Assert.Equal("0 0 1 0 1 1", Perl.Value("join ' ', map { $_ ? 1 : 0 } map { PerlNET::ctor(@$_) } ['System.Text.StringBuilder'], ['System.Text.StringBuilder', '0'], ['System.Text.StringBuilder', '00'], ['System.Collections.ArrayList'], ['System.Version', 1, 2], ['System.Object']"));
+			Assert.Equal("0 1 1", Perl.Value("join ' ', map { $_ ? 1 : 0 } PerlNET::enum_value('System.DayOfWeek', 'Sunday'), PerlNET::enum_value('System.DayOfWeek', 'Friday'), PerlNET::prop_fetch_static('System.DateTime', 'MinValue')"));
 			Assert.Equal(6, Perl.Value("PerlNET::enum_value('System.DayOfWeek', 'Friday') + 1"));
 			Assert.Equal("1.2", Perl.Value("'' . PerlNET::ctor('System.Version', 1, 2)"));
 			Assert.Equal(1, Perl.Value("PerlNET::svdump('dumped'); 1"));
