@@ -11,16 +11,16 @@ namespace PerlRuntime {
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface IInterpreter {
 		object argv(int perl, ref int rt);
-		object @typeof(int x, int klass_, ref int e, ref int rt);
-		object ctor(int x, int klass_, int args_, ref int e, ref int rt);
-		object call(int x, int o_, int method_, int args_, ref int e, ref int rt);
-		object call_static(int x, int klass_, int method_, int args_, ref int e, ref int rt);
-		object enum_value(int x, int klass_, int name_, ref int e, ref int rt);
+		object @typeof(int package_, int klass_, ref int e, ref int rt);
+		object ctor(int package_, int klass_, int args_, ref int e, ref int rt);
+		object call(int package_, int o_, int method_, int args_, ref int e, ref int rt);
+		object call_static(int package_, int klass_, int method_, int args_, ref int e, ref int rt);
+		object enum_value(int package_, int klass_, int name_, ref int e, ref int rt);
 		object prop_fetch(int o_, int prop_name_, ref int e, ref int rt);
 		void prop_store(int o_, int prop_name_, int value_, ref int e);
-		object prop_fetch_static(int x, int klass_, int prop_name_, ref int e, ref int rt);
-		void prop_store_static(int x, int klass_, int prop_name_, int value_, ref int e);
-		object mkarray(int x, int basetype_, int dims_, int values_, ref int e, ref int rt);
+		object prop_fetch_static(int package_, int klass_, int prop_name_, ref int e, ref int rt);
+		void prop_store_static(int package_, int klass_, int prop_name_, int value_, ref int e);
+		object mkarray(int package_, int basetype_, int dims_, int values_, ref int e, ref int rt);
 		int array_fetchsize(int o_, ref int e);
 		object array_fetch(int o_, int i, ref int e, ref int rt);
 		void array_store(int o_, int i, int v_, ref int e);

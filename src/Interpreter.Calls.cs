@@ -24,10 +24,10 @@ namespace PerlRuntime {
 			return parms;
 		}
 
-		public object ctor(int x, int klass_, int args_, ref int e, ref int rt) {
+		public object ctor(int package_, int klass_, int args_, ref int e, ref int rt) {
 			try {
 				string klass = (string) newSV(klass_);
-				Type t = GetType(x, klass);
+				Type t = GetType(package_, klass);
 				Type[] types;
 				object[] parms = objects_from_av(args_, out types);
 				ConstructorInfo cons = t.GetConstructor(types);
@@ -94,9 +94,9 @@ namespace PerlRuntime {
 			}
 		}
 
-		public object call_static(int x, int klass_, int method_, int args_, ref int e, ref int rt) {
+		public object call_static(int package_, int klass_, int method_, int args_, ref int e, ref int rt) {
 			try {
-				Type t = GetType(x, klass_);
+				Type t = GetType(package_, klass_);
 				return call(null, t, method_, args_, ref e, ref rt);
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);
@@ -104,9 +104,9 @@ namespace PerlRuntime {
 			}
 		}
 
-		public object enum_value(int x, int klass_, int name_, ref int e, ref int rt) {
+		public object enum_value(int package_, int klass_, int name_, ref int e, ref int rt) {
 			try {
-				Type t = GetType(x, klass_);
+				Type t = GetType(package_, klass_);
 				return wrap(Enum.Parse(t, (string) newSV(name_)), ref rt);
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);
@@ -114,7 +114,7 @@ namespace PerlRuntime {
 			}
 		}
 
-		public object call(int x, int o_, int method_, int args_, ref int e, ref int rt) {
+		public object call(int package_, int o_, int method_, int args_, ref int e, ref int rt) {
 			try {
 				object o = GCHandle.FromIntPtr((IntPtr) o_).Target;
 				return call(o, o.GetType(), method_, args_, ref e, ref rt);

@@ -4,9 +4,9 @@ using System.Runtime.InteropServices;
 
 namespace PerlRuntime {
 	public partial class Interpreter {
-		public object mkarray(int x, int basetype_, int dims_, int values_, ref int e, ref int rt) {
+		public object mkarray(int package_, int basetype_, int dims_, int values_, ref int e, ref int rt) {
 			try {
-                Type basetype = GetType(x, basetype_);
+                Type basetype = GetType(package_, basetype_);
 
 				AV dims = (AV) newSV(dims_).RV;
 				AV values = (AV) newSV(values_).RV;

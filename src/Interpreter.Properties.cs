@@ -31,9 +31,9 @@ namespace PerlRuntime {
 			}
 		}
 
-		public object prop_fetch_static(int x, int klass_, int prop_name_, ref int e, ref int rt) {
+		public object prop_fetch_static(int package_, int klass_, int prop_name_, ref int e, ref int rt) {
 			try {
-				Type t = GetType(x, klass_);
+				Type t = GetType(package_, klass_);
 				return prop_fetch(null, t, (string) newSV(prop_name_), ref e, ref rt);
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);
@@ -75,9 +75,9 @@ namespace PerlRuntime {
 			}
 		}
 
-		public void prop_store_static(int x, int klass_, int prop_name_, int value_, ref int e) {
+		public void prop_store_static(int package_, int klass_, int prop_name_, int value_, ref int e) {
 			try {
-				Type t = GetType(x, klass_);
+				Type t = GetType(package_, klass_);
 				prop_store(null, t, (string) newSV(prop_name_), value_, ref e);
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);

@@ -5,9 +5,9 @@ using System.Collections;
 
 namespace PerlRuntime {
 	public partial class Interpreter {
-		public object @typeof(int x, int klass_, ref int e, ref int rt) {
+		public object @typeof(int package_, int klass_, ref int e, ref int rt) {
 			try {
-				return wrap(GetType(x, klass_), ref rt);
+				return wrap(GetType(package_, klass_), ref rt);
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);
 				return null;
@@ -18,7 +18,7 @@ namespace PerlRuntime {
 		/// Full names are looked up across all loaded assemblies, and misses are cached as null so
 		/// the scan runs only once per name.
 		/// </summary>
-		private Type GetType(int x, string klass) {
+		private Type GetType(int package_, string klass) {
 			Type t = (Type) globaltypes[klass];
 			if (t != null) return t;
 			if (!globaltypes.Contains(klass)) {
@@ -36,7 +36,7 @@ namespace PerlRuntime {
 			// A name with no dot is then tried under each namespace that PerlNET::_namespaces
 			// lists for the caller's package, as a "|" separated string.
 			if (klass.IndexOf('.') < 0) {
-				string package = (string) newSV(x);
+				string package = (string) newSV(package_);
 
 				Hashtable packagetable = (Hashtable) packagetypes[package];
 				if (packagetable != null) {
@@ -48,7 +48,7 @@ namespace PerlRuntime {
 				// An empty namespace list is not cached, so that lookup is repeated on each miss.
 				if (ns == null && !namespaces.Contains(package)) {
 					pushmark(perl);
-					pushsv(perl, x);
+					pushsv(perl, package_);
 					Exception e;
 					using(SV o =  this.callobj(false, "PerlNET::_namespaces", out e)) {
 						if (e != null) throw e;
@@ -77,8 +77,8 @@ namespace PerlRuntime {
 			throw new ApplicationException("Can't locate type " + klass);
 		}
 
-		private Type GetType(int x, int klass_) {
-			return GetType(x, (string) newSV(klass_));
+		private Type GetType(int package_, int klass_) {
+			return GetType(package_, (string) newSV(klass_));
 		}
 
 		/// <summary>

@@ -34,16 +34,16 @@ typedef struct Interp { struct Vtbl *v; } Interp;
 struct Vtbl {
 	void *QueryInterface, *AddRef, *Release;
 	int (*argv)(Interp *, int perl, int *rt, VARIANT *);
-	int (*typeof_)(Interp *, int x, int klass, int *e, int *rt, VARIANT *);
-	int (*ctor)(Interp *, int x, int klass, int args, int *e, int *rt, VARIANT *);
-	int (*call)(Interp *, int x, int o, int method, int args, int *e, int *rt, VARIANT *);
-	int (*call_static)(Interp *, int x, int klass, int method, int args, int *e, int *rt, VARIANT *);
-	int (*enum_value)(Interp *, int x, int klass, int name, int *e, int *rt, VARIANT *);
+	int (*typeof_)(Interp *, int package, int klass, int *e, int *rt, VARIANT *);
+	int (*ctor)(Interp *, int package, int klass, int args, int *e, int *rt, VARIANT *);
+	int (*call)(Interp *, int package, int o, int method, int args, int *e, int *rt, VARIANT *);
+	int (*call_static)(Interp *, int package, int klass, int method, int args, int *e, int *rt, VARIANT *);
+	int (*enum_value)(Interp *, int package, int klass, int name, int *e, int *rt, VARIANT *);
 	int (*prop_fetch)(Interp *, int o, int name, int *e, int *rt, VARIANT *);
 	int (*prop_store)(Interp *, int o, int name, int value, int *e);
-	int (*prop_fetch_static)(Interp *, int x, int klass, int name, int *e, int *rt, VARIANT *);
-	int (*prop_store_static)(Interp *, int x, int klass, int name, int value, int *e);
-	int (*mkarray)(Interp *, int x, int klass, int dims, int values, int *e, int *rt, VARIANT *);
+	int (*prop_fetch_static)(Interp *, int package, int klass, int name, int *e, int *rt, VARIANT *);
+	int (*prop_store_static)(Interp *, int package, int klass, int name, int value, int *e);
+	int (*mkarray)(Interp *, int package, int klass, int dims, int values, int *e, int *rt, VARIANT *);
 	int (*array_fetchsize)(Interp *, int o, int *e, int *size);
 	int (*array_fetch)(Interp *, int o, int i, int *e, int *rt, VARIANT *);
 	int (*array_store)(Interp *, int o, int i, int value, int *e);
@@ -182,7 +182,7 @@ static SV *answer(pTHX_ int e, SV *sv) {
 	return sv ? sv_2mortal(sv) : NULL;
 }
 
-/* One XS sub a callback. The handles that it lends (the calling package x, names, values and args
+/* One XS sub a callback. The handles that it lends (the calling package, names, values and args
    as an array reference) are given back when the callback returns. */
 #define XSUB(name, n) static XS(XS_PerlNET_##name) { \
 	dXSARGS; \
@@ -201,28 +201,28 @@ static SV *answer(pTHX_ int e, SV *sv) {
 #define RESULT value(aTHX_ rt, &r)
 
 XSUB(typeof, 1)
-	int x = PACKAGE, klass = LEND(ST(0));
-	ii->v->typeof_(ii, x, klass, &e, &rt, &r);
+	int package = PACKAGE, klass = LEND(ST(0));
+	ii->v->typeof_(ii, package, klass, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(ctor, 1)
-	int x = PACKAGE, klass = LEND(ST(0)), args = ARGS(1);
-	ii->v->ctor(ii, x, klass, args, &e, &rt, &r);
+	int package = PACKAGE, klass = LEND(ST(0)), args = ARGS(1);
+	ii->v->ctor(ii, package, klass, args, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(call, 2)
-	int x = PACKAGE, method = LEND(ST(1)), args = ARGS(2);
-	ii->v->call(ii, x, gch(aTHX_ ST(0)), method, args, &e, &rt, &r);
+	int package = PACKAGE, method = LEND(ST(1)), args = ARGS(2);
+	ii->v->call(ii, package, gch(aTHX_ ST(0)), method, args, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(call_static, 2)
-	int x = PACKAGE, klass = LEND(ST(0)), method = LEND(ST(1)), args = ARGS(2);
-	ii->v->call_static(ii, x, klass, method, args, &e, &rt, &r);
+	int package = PACKAGE, klass = LEND(ST(0)), method = LEND(ST(1)), args = ARGS(2);
+	ii->v->call_static(ii, package, klass, method, args, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(enum_value, 2)
-	int x = PACKAGE, klass = LEND(ST(0)), name = LEND(ST(1));
-	ii->v->enum_value(ii, x, klass, name, &e, &rt, &r);
+	int package = PACKAGE, klass = LEND(ST(0)), name = LEND(ST(1));
+	ii->v->enum_value(ii, package, klass, name, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(prop_fetch, 2)
@@ -236,18 +236,18 @@ XSUB(prop_store, 3)
 	ANSWER(NULL)
 
 XSUB(prop_fetch_static, 2)
-	int x = PACKAGE, klass = LEND(ST(0)), name = LEND(ST(1));
-	ii->v->prop_fetch_static(ii, x, klass, name, &e, &rt, &r);
+	int package = PACKAGE, klass = LEND(ST(0)), name = LEND(ST(1));
+	ii->v->prop_fetch_static(ii, package, klass, name, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(prop_store_static, 3)
-	int x = PACKAGE, klass = LEND(ST(0)), name = LEND(ST(1)), val = LEND(ST(2));
-	ii->v->prop_store_static(ii, x, klass, name, val, &e);
+	int package = PACKAGE, klass = LEND(ST(0)), name = LEND(ST(1)), val = LEND(ST(2));
+	ii->v->prop_store_static(ii, package, klass, name, val, &e);
 	ANSWER(NULL)
 
 XSUB(mkarray, 3)
-	int x = PACKAGE, klass = LEND(ST(0)), dims = LEND(ST(1)), values = LEND(ST(2));
-	ii->v->mkarray(ii, x, klass, dims, values, &e, &rt, &r);
+	int package = PACKAGE, klass = LEND(ST(0)), dims = LEND(ST(1)), values = LEND(ST(2));
+	ii->v->mkarray(ii, package, klass, dims, values, &e, &rt, &r);
 	ANSWER(RESULT)
 
 XSUB(array_fetchsize, 1)
