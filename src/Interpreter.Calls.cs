@@ -47,8 +47,7 @@ namespace PerlRuntime {
 					return wrap(Delegate.CreateDelegate(t, parms[0], call), ref rt);
 				}
 				
-				string cnp = klass + param_list(types);
-				e = (int) (IntPtr) GCHandle.Alloc(new ApplicationException("No constructor for " + cnp + " found"));
+				e = (int) (IntPtr) GCHandle.Alloc(new ApplicationException("No constructor for " + klass + param_list(types) + " found"));
 				return null;
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);
@@ -85,8 +84,8 @@ namespace PerlRuntime {
 				}
 
 				method += param_list(types);
-				string ost = (o == null) ? "static " : "";
-				e = (int) (IntPtr) GCHandle.Alloc(new ApplicationException("Can't locate public " + ost + "method " + method + " for " + t.FullName));
+				string modifier = (o == null) ? "static " : "";
+				e = (int) (IntPtr) GCHandle.Alloc(new ApplicationException("Can't locate public " + modifier + "method " + method + " for " + t.FullName));
 				return null;
 			} catch (Exception exc) {
 				e = (int) (IntPtr) GCHandle.Alloc(exc);

@@ -9,11 +9,10 @@ namespace PerlRuntime {
 		/// Picks the first default member that takes exactly one index parameter.
 		/// </summary>
 		private PropertyInfo GetIndexer(object o) {
-			MemberInfo[] IndexerDef = o.GetType().GetDefaultMembers();
-			foreach (MemberInfo DefMember in IndexerDef) {
-				if (!(DefMember is PropertyInfo)) continue;
-                ParameterInfo[] parms = ((PropertyInfo) DefMember).GetIndexParameters();
-                if (parms.Length == 1) return (PropertyInfo) DefMember;
+			foreach (MemberInfo member in o.GetType().GetDefaultMembers()) {
+				if (!(member is PropertyInfo)) continue;
+                ParameterInfo[] parms = ((PropertyInfo) member).GetIndexParameters();
+                if (parms.Length == 1) return (PropertyInfo) member;
 			}
 			throw new ApplicationException("Can't locate indexer for " + o.GetType().FullName);
 		}

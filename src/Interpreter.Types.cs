@@ -22,9 +22,8 @@ namespace PerlRuntime {
 			Type t = (Type) globaltypes[klass];
 			if (t != null) return t;
 			if (!globaltypes.Contains(klass)) {
-				Assembly[] codeBase = AppDomain.CurrentDomain.GetAssemblies();
-				foreach(Assembly cb in codeBase) {
-					t = cb.GetType(klass, false, false);
+				foreach(Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
+					t = assembly.GetType(klass, false, false);
 					if (t != null) {
 						globaltypes[klass] = t;
 						return t;
@@ -61,9 +60,8 @@ namespace PerlRuntime {
 				if (ns != null) {
 					foreach (string n in ns) {
 						string name = n + "." + klass;
-						Assembly[] codeBase = AppDomain.CurrentDomain.GetAssemblies();
-						foreach(Assembly cb in codeBase) {
-							t = cb.GetType(name, false, false);
+						foreach(Assembly assembly in AppDomain.CurrentDomain.GetAssemblies()) {
+							t = assembly.GetType(name, false, false);
 							if (t != null) {
 								if (packagetable == null) packagetypes[package] = packagetable = new Hashtable();
 								packagetable[klass] = t;
