@@ -14,7 +14,7 @@ namespace PerlRuntime {
 			object[] parms = new object[args.Count];
 			types = new Type[args.Count];
 			for (int i = 0; i < parms.Length; i++) {
-				SV v = (SV) args[i];
+				SV v = args[i];
 				types[i] = v.GetNullType();
 				if (types[i] == null) {
 					parms[i] = v.ToObject();

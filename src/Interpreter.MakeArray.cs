@@ -14,7 +14,7 @@ namespace PerlRuntime {
 				// Each dimension length comes from the dims list; for example [2,3] makes a 2 by 3
 				// array.
 				int[] len = new int[dims.Count];
-                for (int i = 0; i < dims.Count; i++) len[i] = ((SV) dims[i]).ToInt32();
+                for (int i = 0; i < dims.Count; i++) len[i] = dims[i].ToInt32();
 				Array array = Array.CreateInstance(basetype, len);
 
 				int[] pos = new int[len.Length];

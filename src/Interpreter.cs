@@ -284,7 +284,7 @@ namespace PerlRuntime {
             // than the enum.
             bool convert_enum = et.IsSubclassOf(typeof(Enum));
 			for(int i = 0; i < len; i++) {
-				SV sv = (SV) av[i];
+				SV sv = av[i];
 				object obj;
 				if (et.IsArray) obj = ToArray(et, sv.ToObject());
 				else {
